@@ -1,0 +1,5 @@
+namespace Randmenue;
+
+internal static partial class SelfTests
+{
+}
