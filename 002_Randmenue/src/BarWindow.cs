@@ -629,8 +629,8 @@ sealed class BarWindow : Window
                 if (primary) Model.RootAutoFit = value;
                 else section!.AutoFit = value;
             }, path => ReadOrderedEntries(path, key),
-            effectiveSkin: EffectiveSkin,
-            headingIcon: primary ? Model.RootHeadingIcon : section!.HeadingIcon, desktop: labelsBelow,
+            skinId: EffectiveSkin,
+            headingIcon: primary ? Model.RootHeadingIcon : section!.HeadingIcon, labelsBelow: labelsBelow,
             desktopPositions: display == EntryDisplay.Desktop ? DesktopPositions(key) : null)
         { SectionKey = key };
         band.ReorderRequested += BeginSectionReorder;
@@ -1499,7 +1499,7 @@ sealed class BarWindow : Window
         {
             var origin = bandViewport.TranslatePoint(new(), reorderOverlay);
             reorderOverlay.Clip = new RectangleGeometry(new(origin,
-                new(bandViewport.ActualWidth, bandViewport.ActualHeight)));
+                new Size(bandViewport.ActualWidth, bandViewport.ActualHeight)));
         }
         reorderOverlay.Children.Add(new Border
         {

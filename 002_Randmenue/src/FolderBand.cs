@@ -327,7 +327,7 @@ sealed class FolderBand : UserControl
     /// indicator rectangle in band coordinates. Returns null outside the viewport or when no entry
     /// is visible.
     /// </summary>
-    internal (int Index, Rect Indicator)? EntryInsertion(Point point)
+    internal (int Slot, Rect Bounds)? EntryInsertion(Point point)
     {
         // Refreshing first makes sure only entries that are really visible are candidates.
         RefreshOverflow();

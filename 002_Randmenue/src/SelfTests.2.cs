@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Randmenue;
 
 static partial class SelfTests

@@ -164,7 +164,7 @@ static partial class SelfTests
                 };
                 // From here on the real BarWindow is tested, with mouse tracking on, instead of
                 // the bare AppBar.
-                probe = new BarWindow(app, smokeSettings, trackMouse: true);
+                probe = new BarWindow(app, smokeSettings, registerDesktopBar: true);
                 probe.Show();
                 await Task.Delay(200);
                 // Buttons are found by their accessible names, so renaming one of these labels
@@ -531,7 +531,7 @@ static partial class SelfTests
                 // not just clipped.
                 Check(overflowPaths.Length > 0 && overflowPaths.Length < 12
                         && overflowPaths.All(p => FindButton(probe, Path.GetFileName(p))?.Visibility
-                            == Visibility.Collapsed),
+                            == Visibility.Hidden),
                     "Overflow icons are fully hidden while fitting icons stay visible in their fixed area");
                 // The chevron menu's items carry the full path in ToolTip. Items without a string
                 // tooltip are ignored when the list is compared.
@@ -621,7 +621,7 @@ static partial class SelfTests
                     RootDisplay = EntryDisplay.SmallIconsWithText,
                     Monitor = Forms.Screen.PrimaryScreen!.DeviceName
                 };
-                probe = new BarWindow(app, columnSettings, trackMouse: true);
+                probe = new BarWindow(app, columnSettings, registerDesktopBar: true);
                 probe.Show();
                 await WaitFor(() => FindButton(probe, "Angeheftet.txt") is not null
                     && FindButton(probe, "Live-Aktualisierung.txt") is not null);
@@ -698,7 +698,7 @@ static partial class SelfTests
                     RootDisplay = EntryDisplay.IconsOnly,
                     Monitor = Forms.Screen.PrimaryScreen!.DeviceName
                 };
-                probe = new BarWindow(app, gridSettings, trackMouse: true);
+                probe = new BarWindow(app, gridSettings, registerDesktopBar: true);
                 probe.Show();
                 await WaitFor(() => FindButton(probe, "Eintrag 12.txt") is not null);
                 var firstTile = FindButton(probe, "Eintrag 01.txt")!.TranslatePoint(new Point(), probe);
@@ -819,7 +819,7 @@ static partial class SelfTests
                     RootDisplay = EntryDisplay.IconsWithTextBelow,
                     Monitor = Forms.Screen.PrimaryScreen!.DeviceName
                 };
-                probe = new BarWindow(app, labeledSettings, trackMouse: true);
+                probe = new BarWindow(app, labeledSettings, registerDesktopBar: true);
                 probe.Show();
                 // The pattern waits until the tile's grid holds exactly a 32-pixel Image followed
                 // by a TextBlock.
@@ -870,7 +870,7 @@ static partial class SelfTests
                     Folder = folder,
                     Monitor = Forms.Screen.PrimaryScreen!.DeviceName
                 };
-                probe = new BarWindow(app, managedSettings, trackMouse: true);
+                probe = new BarWindow(app, managedSettings, registerDesktopBar: true);
                 probe.Show();
                 probe.UpdateLayout();
                 // The third argument is the folder to create inside the test folder, and the
@@ -920,7 +920,7 @@ static partial class SelfTests
                     new NetworkComputer("Test-PC", @"\\Test-PC")
                 ]);
                 syntheticDiscovery.Refresh(false);
-                await WaitFor(() => syntheticDiscovery.Snapshot.Count == 2);
+                await WaitFor(() => syntheticDiscovery.Snapshot.Computers.Count == 2);
                 var networkDashboard = new NetworkDashboard(13, syntheticDiscovery);
                 probe.Close();
                 probe = new Window
@@ -955,13 +955,13 @@ static partial class SelfTests
 
                 bool acceptCategory = false;
                 string? receivedName = null, receivedIcon = null;
-                // The validator returns an empty string to accept, and any other text is shown as
+                // The validator returns null to accept, and any other text is shown as
                 // the error, which keeps the dialog open.
                 var dialog = new CategoryEditorWindow(true, "", "folder", (name, icon) =>
                 {
                     receivedName = name;
                     receivedIcon = icon;
-                    return acceptCategory ? "" : "Bitte gib einen anderen Namen ein.";
+                    return acceptCategory ? null : "Bitte gib einen anderen Namen ein.";
                 }, null, false);
                 probe = dialog;
                 probe.Show();
@@ -1037,7 +1037,7 @@ static partial class SelfTests
                         Directory.CreateDirectory(divider);
                         settings.Sections.Add(new FolderSectionSettings { Folder = divider, Extent = 1200, AutoFit = false });
                     }
-                    probe = new BarWindow(app, settings, trackMouse: true);
+                    probe = new BarWindow(app, settings, registerDesktopBar: true);
                     probe.Show();
                     await Task.Delay(150);
                     probe.UpdateLayout();
@@ -1122,7 +1122,7 @@ static partial class SelfTests
                     RootExtent = 280,
                     Monitor = Forms.Screen.PrimaryScreen!.DeviceName
                 };
-                probe = new BarWindow(app, horizontalSettings, trackMouse: true);
+                probe = new BarWindow(app, horizontalSettings, registerDesktopBar: true);
                 probe.Show();
                 await Task.Delay(150);
                 // On a Top bar the grip's horizontal delta is applied, so 280 plus 70 gives 350.
@@ -1211,7 +1211,7 @@ static partial class SelfTests
                         Edge = edge,
                         Monitor = Forms.Screen.PrimaryScreen!.DeviceName
                     };
-                    var resizeWindow = new BarWindow(app, settings, trackMouse: true);
+                    var resizeWindow = new BarWindow(app, settings, registerDesktopBar: true);
                     probe = resizeWindow;
                     probe.Show();
                     await Task.Delay(100);

@@ -58,9 +58,3 @@ internal interface IDeviceIdentity
     byte[] PublicKey { get; }
     byte[] Sign(byte[] message);
 }
-
-/// <summary>
-/// All members null means there is no stored activation.
-/// </summary>
-internal record ActivationState(
-    string? License, string? ActivationId, DateTimeOffset? ActivatedUtc, DateTimeOffset? LastCheckedUtc);
