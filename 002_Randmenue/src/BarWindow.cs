@@ -870,6 +870,7 @@ sealed class BarWindow : Window
         }));
         var key = primary ? "$primary" : folder;
         menu.Items.Add(Item("Überschrift und Symbol …", () => ShowCategoryAppearance(key)));
+        menu.Items.Add(Item("Bereich umbenennen …", () => ShowRename(key)));
 
         var currentDisplay = primary
             ? Model.RootDisplay
