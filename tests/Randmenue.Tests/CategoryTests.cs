@@ -13,7 +13,10 @@ public sealed class CategoryTests : IDisposable
 
     public CategoryTests() => store = new SettingsStore(Path.Combine(root, "profile"));
 
-    public void Dispose() => Directory.Delete(root, true);
+    public void Dispose()
+    {
+        if (Directory.Exists(root)) Directory.Delete(root, true);
+    }
 
     [Fact]
     public void CreateMakesTheFolderUnderKategorienAndKeepsAnExistingOne()

@@ -59,6 +59,67 @@ internal static class LicenseProof
         Convert.ToHexString(SHA256.HashData(publicKey)).ToLowerInvariant()[..16];
 
     /// <summary>
+    /// Reads a proof and checks it against the issuer key, this device and the time. The first
+    /// check that fails decides the outcome, in the order of LicenseFailure; only None carries the
+    /// grant, and bad input gives a failure, never an exception.
+    /// </summary>
+    internal static LicenseCheck Verify(string? proof, byte[] issuer, string deviceHash, DateTimeOffset now)
+    {
+        if (string.IsNullOrEmpty(proof)) return new(LicenseFailure.Missing);
+        var parts = proof.Split('.');
+        if (parts.Length != 4 || parts[0] != Prefix) return new(LicenseFailure.InvalidFormat);
+        LicenseGrant? grant;
+        byte[] signature;
+        try
+        {
+            grant = JsonSerializer.Deserialize<LicenseGrant>(Decode(parts[2]));
+            signature = Decode(parts[3]);
+        }
+        catch (Exception exception) when (exception is FormatException or JsonException or ArgumentException)
+        {
+            return new(LicenseFailure.InvalidFormat);
+        }
+        // The default JSON options leave an absent value null, so a JSON null or a grant that
+        // lacks a value counts as malformed too.
+        if (grant is not { Product: not null, Edition: not null, LicenseId: not null,
+                           ActivationId: not null, DeviceKeySha256: not null })
+            return new(LicenseFailure.InvalidFormat);
+
+        if (issuer.Length == 0 || parts[1] != PublicKeyId(issuer)) return new(LicenseFailure.UntrustedIssuer);
+        using var key = ECDsa.Create();
+        try
+        {
+            key.ImportSubjectPublicKeyInfo(issuer, out _);
+        }
+        catch (Exception exception) when (exception is CryptographicException or ArgumentException)
+        {
+            return new(LicenseFailure.UntrustedIssuer);
+        }
+        try
+        {
+            // The signature covers the ASCII text before the last dot: prefix, key id and payload.
+            if (!key.VerifyData(System.Text.Encoding.ASCII.GetBytes(string.Join('.', parts, 0, 3)), signature,
+                    HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                return new(LicenseFailure.InvalidSignature);
+        }
+        catch (Exception exception) when (exception is CryptographicException or ArgumentException)
+        {
+            return new(LicenseFailure.InvalidSignature);
+        }
+
+        // Format 2 is the "2" of the RM2 prefix.
+        if (grant.Format != 2 || grant.Product != ProductId || grant.Edition.Length == 0 ||
+            grant.LicenseId.Length == 0 || grant.ActivationId.Length == 0 ||
+            !ValidDeviceHash(grant.DeviceKeySha256))
+            return new(LicenseFailure.InvalidClaims);
+        if (grant.DeviceKeySha256 != deviceHash) return new(LicenseFailure.DifferentDevice);
+        if (now < grant.IssuedUtc) return new(LicenseFailure.ClockBeforeIssue);
+        // The end instant itself already counts as past; no ValidUntilUtc means no expiry.
+        if (grant.ValidUntilUtc is { } validUntil && now >= validUntil) return new(LicenseFailure.Expired);
+        return new(LicenseFailure.None, grant);
+    }
+
+    /// <summary>
     /// Accepts only a 64-character lowercase hex SHA-256; uppercase hex fails.
     /// </summary>
     private static bool ValidDeviceHash(string? value) =>

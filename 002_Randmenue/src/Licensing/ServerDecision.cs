@@ -27,4 +27,37 @@ internal static class ServerDecision
             DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
         return $"{body}.{signature}";
     }
+
+    /// <summary>
+    /// The inverse of Sign: the signed status, only when the decision carries the issuer's key id
+    /// and signature and its claims name this product, challenge and device; otherwise null, and
+    /// bad input gives null, never an exception.
+    /// </summary>
+    internal static string? Verify(string? decision, byte[] issuer, string challengeId, string device)
+    {
+        var parts = decision?.Split('.');
+        if (parts is not { Length: 4 } || parts[0] != "RMDEC1" || issuer.Length == 0 ||
+            parts[1] != LicenseProof.PublicKeyId(issuer))
+            return null;
+        try
+        {
+            // Both segments are decoded first, so only base64url text reaches the ASCII body.
+            var payload = LicenseProof.Decode(parts[2]);
+            var signature = LicenseProof.Decode(parts[3]);
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(issuer, out _);
+            if (!key.VerifyData(Encoding.ASCII.GetBytes(string.Join('.', parts, 0, 3)), signature,
+                    HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                return null;
+            var claims = JsonSerializer.Deserialize<DecisionClaims>(payload);
+            return claims is { Format: 1, Product: LicenseProof.ProductId } &&
+                   claims.ChallengeId == challengeId && claims.DeviceKeySha256 == device
+                ? claims.Status : null;
+        }
+        catch (Exception exception) when (exception is FormatException or JsonException or
+                                              CryptographicException or ArgumentException)
+        {
+            return null;
+        }
+    }
 }
