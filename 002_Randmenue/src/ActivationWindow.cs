@@ -10,6 +10,8 @@ sealed class ActivationWindow : Window
     {
         Title = "Randmenü · Pro und Lizenz"; Width = 550; SizeToContent = SizeToContent.Height; MinWidth = 450; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         SourceInitialized += (_, _) => Native.DarkCaption(this);
+        Background = (Brush)FindResource("Surface");
+        Foreground = (Brush)FindResource("Ink");
         var root = new StackPanel { Margin = new Thickness(26) };
         root.Children.Add(new TextBlock { Text = app.IsPro ? "Randmenü Pro ist aktiviert" : "Mehr Platz mit Randmenü Pro", FontSize = 24, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         root.Children.Add(new TextBlock { Text = "Free: eine Leiste und bis zu drei Ordnerbereiche.\nPro: bis zu vier Leisten, zusätzliche Ordnerbereiche, Arbeitsplatz und sechs Grafik-Skins.", Margin = new Thickness(0, 14, 0, 12), TextWrapping = TextWrapping.Wrap, LineHeight = 23 });

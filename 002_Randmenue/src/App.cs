@@ -75,8 +75,9 @@ sealed class App : Application
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or System.Text.Json.JsonException or ArgumentException)
         { ShowError("Eine unterbrochene Umbenennung einer Kategorie konnte nicht abgeschlossen werden.", ex); }
-        // Without a device key there is no licence client, and the free edition applies.
-        try { License = ActivationBuild.Create(new WindowsDeviceIdentity(store.Root), store.Root); }
+        // Without a device key there is no licence client, and the free edition applies. The licence
+        // always belongs to the user's own profile, also in the smoke test.
+        try { License = ActivationBuild.Create(new WindowsDeviceIdentity(SettingsStore.DefaultRoot), SettingsStore.DefaultRoot); }
         catch (CryptographicException) { }
         if (License is not null) License.Changed += () => Dispatcher.BeginInvoke(ApplyEdition);
     }
@@ -272,19 +273,18 @@ sealed class App : Application
             Margin = new Thickness(0, 14, 0, 16), TextWrapping = TextWrapping.Wrap, LineHeight = 22
         });
         var actions = new WrapPanel();
-        var first = Windows.OfType<BarWindow>().FirstOrDefault();
-        void AddAction(string label, Action action, bool enabled = true)
+        void AddAction(string label, Action action)
         {
-            var button = new Button { Content = label, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 8, 8), IsEnabled = enabled };
+            var button = new Button { Content = label, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 8, 8) };
             AutomationProperties.SetName(button, label);
             button.Click += (_, _) => action();
             actions.Children.Add(button);
         }
         AddAction("Ordnerleiste hinzufügen …", ChooseFolder);
         AddAction("Ordner an Bildschirmrand ziehen …", BeginAttach);
-        // Both dashboards belong to a bar, so they are added to the first open one.
-        AddAction("Arbeitsplatz anzeigen", () => first?.AddComputerSection(), first is not null);
-        AddAction("Netzwerk anzeigen", () => first?.AddNetworkSection(), first is not null);
+        // Both dashboards belong to a bar, so they are added to the first bar open at the click.
+        AddAction("Arbeitsplatz anzeigen", () => Windows.OfType<BarWindow>().FirstOrDefault()?.AddComputerSection());
+        AddAction("Netzwerk anzeigen", () => Windows.OfType<BarWindow>().FirstOrDefault()?.AddNetworkSection());
         AddAction("Pro und Lizenz …", ShowActivation);
         root.Children.Add(actions);
         var edgeDrop = new CheckBox

@@ -5,7 +5,7 @@ namespace Randmenue;
 
 /// <summary>
 /// Pastes copied files into a folder through the Windows shell, which shows its own collision,
-/// progress and error dialogs. Validate uses only System.IO, so it runs without Windows.
+/// progress and error dialogs.
 /// </summary>
 internal static class FilePaste
 {
@@ -21,10 +21,8 @@ internal static class FilePaste
             var source = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
             // A root such as "C:\" keeps its separator, so none is added to it.
             var parent = Path.EndsInDirectorySeparator(source) ? source : source + Path.DirectorySeparatorChar;
-            var alternative = Path.EndsInDirectorySeparator(source) ? source : source + Path.AltDirectorySeparatorChar;
             if (target.Equals(source, StringComparison.OrdinalIgnoreCase)
-                || target.StartsWith(parent, StringComparison.OrdinalIgnoreCase)
-                || target.StartsWith(alternative, StringComparison.OrdinalIgnoreCase))
+                || target.StartsWith(parent, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Ein Ordner kann nicht in sich selbst oder einen seiner Unterordner eingefügt werden.");
         }
     }
@@ -52,7 +50,7 @@ internal static class FilePaste
             IsBackground = false,
             Name = "Randmenue paste"
         };
-        thread.TrySetApartmentState(ApartmentState.STA);
+        thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return done.Task;
     }

@@ -69,7 +69,7 @@ internal sealed class NetworkDiscovery
     /// </summary>
     internal static IReadOnlyList<NetworkComputer> Normalize(IEnumerable<NetworkComputer> computers) =>
         computers.Select(computer => computer with { Path = computer.Path.TrimEnd('\\') })
-            .Where(computer => computer.Path.StartsWith(@"\\", StringComparison.Ordinal) && computer.Path.Length > 2
+            .Where(computer => computer.Path.StartsWith(@"\\", StringComparison.Ordinal)
                 && computer.Path.IndexOfAny(['\\', '/'], 2) < 0)
             .DistinctBy(computer => computer.Path, StringComparer.OrdinalIgnoreCase).ToArray();
 

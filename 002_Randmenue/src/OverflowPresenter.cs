@@ -25,10 +25,11 @@ sealed class OverflowPresenter : Decorator
 
     protected override Size ArrangeOverride(Size arrangeSize)
     {
-        // The child keeps its full length along the flow even where that runs past the viewport.
+        // The child keeps its own full length along the flow, even where that runs past the
+        // viewport, so it also shrinks with its content.
         Child?.Arrange(new Rect(0, 0,
-            Vertical ? arrangeSize.Width : Math.Max(arrangeSize.Width, Child.DesiredSize.Width),
-            Vertical ? Math.Max(arrangeSize.Height, Child.DesiredSize.Height) : arrangeSize.Height));
+            Vertical ? arrangeSize.Width : Child.DesiredSize.Width,
+            Vertical ? Child.DesiredSize.Height : arrangeSize.Height));
         return arrangeSize;
     }
 }

@@ -527,19 +527,19 @@ static partial class SelfTests
                 overflowBand.ExpandTo(78);
                 await WaitFor(() => overflowBand.OverflowPaths.Count > 0);
                 var overflowPaths = overflowBand.OverflowPaths.ToArray();
-                // There must be between 1 and 11 overflow entries, and each one must be collapsed,
+                // There must be between 1 and 11 overflow entries, and each one must be hidden,
                 // not just clipped.
                 Check(overflowPaths.Length > 0 && overflowPaths.Length < 12
                         && overflowPaths.All(p => FindButton(probe, Path.GetFileName(p))?.Visibility
                             == Visibility.Hidden),
                     "Overflow icons are fully hidden while fitting icons stay visible in their fixed area");
                 // The chevron menu's items carry the full path in ToolTip. Items without a string
-                // tooltip are ignored when the list is compared.
+                // tooltip and the paste item are ignored when the list is compared.
                 var overflow = FindButton(probe, "Überlauf · Inhalt als Menü")!;
                 overflow.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 var menu = ((BarWindow)probe).ActiveMenu!;
                 var menuPaths = menu.Items.OfType<MenuItem>()
-                    .Where(item => item.ToolTip is string).Select(item => (string)item.ToolTip!).ToArray();
+                    .Where(item => item.ToolTip is string && !Equals(item.Header, "Einfügen")).Select(item => (string)item.ToolTip!).ToArray();
                 // The comparison is order-sensitive: the menu must list exactly the overflow
                 // paths, in the same order.
                 Check(menuPaths.SequenceEqual(overflowPaths),
@@ -592,7 +592,7 @@ static partial class SelfTests
                 FindButton(probe, "Überlauf · Inhalt als Menü")!.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 var reorderedMenu = ((BarWindow)probe).ActiveMenu!;
                 var reorderedPaths = reorderedMenu.Items.OfType<MenuItem>()
-                    .Where(item => item.ToolTip is string).Select(item => (string)item.ToolTip!);
+                    .Where(item => item.ToolTip is string && !Equals(item.Header, "Einfügen")).Select(item => (string)item.ToolTip!);
                 // The reopened menu must match the band's new overflow list, so it now follows the
                 // custom order.
                 Check(reorderedPaths.SequenceEqual(reorderedBand.OverflowPaths),

@@ -53,7 +53,7 @@ internal static class ShellItems
     /// <summary>Visible entries of a folder, folders first, each group in Explorer's name order.</summary>
     internal static IReadOnlyList<string> Read(string folder) =>
         new DirectoryInfo(folder).GetFileSystemInfos()
-            .Where(entry => (entry.Attributes & (FileAttributes.Hidden | FileAttributes.System)) == 0)
+            .Where(entry => (entry.Attributes & FileAttributes.Hidden) == 0)
             .OrderBy(entry => entry is FileInfo)
             .ThenBy(entry => entry.Name, NameOrder)
             .Select(entry => entry.FullName)
@@ -76,7 +76,10 @@ internal static class ShellItems
     }
 
     /// <summary>The target path of a .lnk file, or null for other files and targets outside the file system.</summary>
-    internal static string? ShortcutTarget(string path)
+    internal static string? ShortcutTarget(string path) => ShortcutValue(path, link => link.TargetPath);
+
+    /// <summary>One property of a .lnk file, or null for other files and an empty value.</summary>
+    private static string? ShortcutValue(string path, Func<dynamic, string> read)
     {
         if (!Path.GetExtension(path).Equals(".lnk", StringComparison.OrdinalIgnoreCase)) return null;
         dynamic? shell = null, link = null;
@@ -84,11 +87,12 @@ internal static class ShellItems
         {
             shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!);
             link = shell!.CreateShortcut(path);
-            string target = link.TargetPath;
-            return string.IsNullOrWhiteSpace(target) ? null : target;
+            string value = read(link);
+            return string.IsNullOrWhiteSpace(value) ? null : value;
         }
         // A damaged shortcut counts as a plain file, so it cannot break the band that lists it.
-        catch (COMException) { return null; }
+        // Through dynamic, a COM failure arrives as the exception mapped from its HRESULT.
+        catch (Exception error) when (error is COMException or UnauthorizedAccessException or IOException or ArgumentException) { return null; }
         finally { if (link != null) Marshal.FinalReleaseComObject(link); if (shell != null) Marshal.FinalReleaseComObject(shell); }
     }
 
@@ -172,7 +176,7 @@ internal static class ShellItems
             IsBackground = true,
             Name = "Randmenue icon"
         };
-        thread.TrySetApartmentState(ApartmentState.STA);
+        thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return done.Task;
     }
@@ -183,7 +187,12 @@ internal static class ShellItems
     {
         try
         {
-            // A shortcut shows its target's own icon, so the shell adds no shortcut arrow.
+            // A shortcut shows the icon file its IconLocation ("file,index") names, as an internet
+            // shortcut does; otherwise its target's own icon, so the shell adds no shortcut arrow.
+            if (ShortcutValue(path, link => link.IconLocation) is { } location && location.LastIndexOf(',') is var split and > 0
+                && int.TryParse(location[(split + 1)..], out var index)
+                && FileIcon(Environment.ExpandEnvironmentVariables(location[..split]), index, size) is { } linkIcon)
+                return linkIcon;
             var target = ShortcutTarget(path);
             if (target is not null && (File.Exists(target) || Directory.Exists(target))) path = target;
             if (Path.GetExtension(path).Equals(".url", StringComparison.OrdinalIgnoreCase)
@@ -221,6 +230,11 @@ internal static class ShellItems
             else if (key.Equals("IconIndex", StringComparison.OrdinalIgnoreCase)) int.TryParse(value, out index);
         }
         // An IconFile given as a web address has no local file to read; the shell's icon is used.
+        return FileIcon(iconFile, index, size);
+    }
+
+    private static BitmapSource? FileIcon(string? iconFile, int index, int size)
+    {
         if (iconFile is null || !File.Exists(iconFile)) return null;
         // The low word asks for the large icon at exactly this size; no small icon is wanted.
         if (SHDefExtractIcon(iconFile, index, 0, out var icon, 0, (uint)size) != 0 || icon == 0) return null;

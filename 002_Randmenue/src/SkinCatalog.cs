@@ -23,6 +23,7 @@ sealed record Skin(string Id, string Name, string Ink, string Muted, string Surf
 static class SkinCatalog
 {
     const string Classic = "classic";
+    static readonly Dictionary<string, BitmapSource> artwork = [];
 
     /// <summary>Classic first (the free edition and the app's own windows), then the six graphic skins of Pro.</summary>
     public static IReadOnlyList<Skin> All { get; } =
@@ -73,10 +74,8 @@ static class SkinCatalog
     {
         var skin = Get(id);
         if (skin.Id == Classic) return null;
-        if (Artwork.Cache.TryGetValue(skin.Id, out var cached)) return cached;
+        if (artwork.TryGetValue(skin.Id, out var cached)) return cached;
         using var stream = typeof(SkinCatalog).Assembly.GetManifestResourceStream("Randmenue.Skins." + skin.Id + ".png");
-        // Missing art leaves the frames plain instead of failing a render.
-        if (stream is null) return null;
         var image = new BitmapImage();
         image.BeginInit();
         // OnLoad decodes while the stream is still open.
@@ -84,16 +83,7 @@ static class SkinCatalog
         image.StreamSource = stream;
         image.EndInit();
         image.Freeze();
-        return Artwork.Cache[skin.Id] = image;
-    }
-
-    /// <summary>
-    /// Holds the decoded artwork apart from SkinCatalog's own fields, so that Get and All work
-    /// without loading a WPF type.
-    /// </summary>
-    static class Artwork
-    {
-        internal static readonly Dictionary<string, BitmapSource> Cache = [];
+        return artwork[skin.Id] = image;
     }
 
     static SolidColorBrush Paint(string color)

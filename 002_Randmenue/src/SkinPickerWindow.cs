@@ -11,7 +11,7 @@ namespace Randmenue;
 /// </summary>
 sealed class SkinPickerWindow : Window
 {
-    public SkinPickerWindow(string currentId, Action<string> choose)
+    internal SkinPickerWindow(string currentId, Action<string> choose)
     {
         Title = "Randmenü · Skins";
         Width = 780; Height = 640; MinWidth = 420; MinHeight = 320;

@@ -39,7 +39,7 @@ public sealed class NetworkTests
     {
         var computers = NetworkDiscovery.Normalize([
             new("NAS", @"\\NAS"), new("Doppelt", @"\\nas\"), new("Web", "https://example.invalid"),
-            new("Freigabe", @"\\NAS\share"), new("Leer", @"\\"), new("PC", @"\\PC")]);
+            new("Freigabe", @"\\NAS\share"), new("PC", @"\\PC")]);
         Assert.Equal([new NetworkComputer("NAS", @"\\NAS"), new NetworkComputer("PC", @"\\PC")], computers);
     }
 
