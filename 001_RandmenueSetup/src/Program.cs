@@ -52,7 +52,9 @@ internal static class Program
                 // The working folder is the temporary one too: a worker whose current directory
                 // lies in the installed folder would keep that folder from being removed.
                 var start = new ProcessStartInfo(copy) { UseShellExecute = false, WorkingDirectory = temp };
-                foreach (var arg in args) start.ArgumentList.Add(arg);
+                // Its folder values go as full paths, since the worker resolves them in the temporary folder.
+                for (var i = 0; i < args.Length; i++)
+                    start.ArgumentList.Add(i > 0 && args[i - 1].ToLowerInvariant() is "--dir" or "--sandbox" or "--log" ? Path.GetFullPath(args[i]) : args[i]);
                 start.ArgumentList.Add("--worker");
                 start.ArgumentList.Add("--wait-pid");
                 start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
@@ -63,7 +65,7 @@ internal static class Program
             folder = options.Directory ?? installed?.Directory ?? engine.Paths.DefaultDirectory;
             // An update keeps the user's earlier choices unless a switch overrides them.
             options.Desktop = options.DesktopChoice ?? (installed == null || File.Exists(engine.Paths.ShortcutPaths[0]));
-            options.Startup = options.StartupChoice ?? installed?.Manifest?.Startup ?? true;
+            options.Startup = options.StartupChoice ?? (installed == null || engine.StartupEnabled(installed.Directory));
         }
         catch (Exception ex)
         {
@@ -75,14 +77,15 @@ internal static class Program
 
         if (options.Silent)
         {
-            // The engine has logged the error and rolled back; the exit code tells the caller.
+            // The engine rolls back what it changed; the error is logged here too, since some
+            // refusals come before the engine's own logged run. The exit code tells the caller.
             try
             {
                 if (options.Uninstall) engine.Uninstall(folder, options.ResetSettings);
                 else engine.Install(folder, options.Desktop, options.Startup);
                 return 0;
             }
-            catch (Exception) { return 1; }
+            catch (Exception ex) { engine.Log(ex.ToString()); return 1; }
         }
 
         // The application exists before the window, so the window becomes its main window.
