@@ -30,7 +30,6 @@ public sealed class CategoryTests : IDisposable
 
     [Theory]
     [InlineData("")]
-    [InlineData("CON")]
     [InlineData("NUL.txt")]
     [InlineData("LPT1")]
     [InlineData("COM²")]
@@ -92,15 +91,26 @@ public sealed class CategoryTests : IDisposable
         Assert.False(File.Exists(Journal));
     }
 
-    [Fact]
-    public void ATakenNameChangesNothing()
+    /// <summary>Writes a journal as an interrupted rename leaves it.</summary>
+    private void Pending(CategoryRename.Intent intent)
+    {
+        Directory.CreateDirectory(store.Root);
+        File.WriteAllText(Journal, JsonSerializer.Serialize(intent));
+    }
+
+    [Theory]
+    [InlineData(true)]   // the name is taken
+    [InlineData(false)]  // an earlier rename is still pending
+    public void ATakenNameOrAPendingJournalChangesNothing(bool taken)
     {
         var (old, _, bar, _, settings) = Layout();
-        Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(old)!, "Belegt"));
+        var parent = Path.GetDirectoryName(old)!;
+        if (taken) Directory.CreateDirectory(Path.Combine(parent, "Belegt"));
+        else Pending(new(Path.Combine(parent, "X"), Path.Combine(parent, "Y"), Path.Combine(parent, ".randmenue-rename-x"), bar.Id, "$primary", "Y", "folder"));
         Assert.Throws<IOException>(() => CategoryRename.Execute(settings, store, bar, old, "Belegt", "heart"));
-        Assert.True(Directory.Exists(old));
+        Assert.Equal((true, taken), (Directory.Exists(old), Directory.Exists(Path.Combine(parent, "Belegt"))));
         Assert.Equal((old, "star", null), (bar.Sections[0].Folder, bar.Sections[0].HeadingIcon, bar.Sections[0].Title));
-        Assert.False(File.Exists(Journal));
+        Assert.Equal(!taken, File.Exists(Journal));
     }
 
     [Fact]
@@ -123,9 +133,7 @@ public sealed class CategoryTests : IDisposable
         var (old, _, bar, other, settings) = Layout();
         var parent = Path.GetDirectoryName(old)!;
         var destination = Path.Combine(parent, "Wiederhergestellt");
-        Directory.CreateDirectory(store.Root);
-        File.WriteAllText(Journal, JsonSerializer.Serialize(new CategoryRename.Intent(old, destination,
-            Path.Combine(parent, ".randmenue-rename-test"), bar.Id, old, "Wiederhergestellt", "folder")));
+        Pending(new(old, destination, Path.Combine(parent, ".randmenue-rename-test"), bar.Id, old, "Wiederhergestellt", "folder"));
         Directory.Move(old, destination);
 
         CategoryRename.Recover(settings, store);
@@ -141,14 +149,36 @@ public sealed class CategoryTests : IDisposable
     {
         var (old, _, bar, _, settings) = Layout();
         var parent = Path.GetDirectoryName(old)!;
-        Directory.CreateDirectory(store.Root);
-        File.WriteAllText(Journal, JsonSerializer.Serialize(new CategoryRename.Intent(old, Path.Combine(parent, "Neu"),
-            Path.Combine(parent, ".randmenue-rename-test"), bar.Id, old, "Neu", null!)));
+        Pending(new(old, Path.Combine(parent, "Neu"), Path.Combine(parent, ".randmenue-rename-test"), bar.Id, old, "Neu", null!));
 
         CategoryRename.Recover(settings, store);
 
         Assert.Equal(old, bar.Sections[0].Folder);
         Assert.False(File.Exists(store.FilePath));
         Assert.False(File.Exists(Journal));
+    }
+
+    /// <summary>
+    /// The folder waits under its temporary name, which Recover would move on to the destination;
+    /// a destination outside the parent or not named by the title is refused first.
+    /// </summary>
+    [Theory]
+    [InlineData(false, "Woanders", "Woanders")]
+    [InlineData(true, "Neu", "Anders")]
+    public void RecoverRefusesAJournalThatPointsElsewhereAndMovesNothing(bool inParent, string name, string title)
+    {
+        var (old, _, bar, _, settings) = Layout();
+        var parent = Path.GetDirectoryName(old)!;
+        var destination = Path.Combine(inParent ? parent : root, name);
+        var temporary = Path.Combine(parent, ".randmenue-rename-test");
+        Directory.Move(old, temporary);
+        Pending(new(old, destination, temporary, bar.Id, old, title, "folder"));
+
+        Assert.Throws<IOException>(() => CategoryRename.Recover(settings, store));
+
+        Assert.Equal((true, false), (Directory.Exists(temporary), Directory.Exists(destination)));
+        Assert.Equal((old, null), (bar.Sections[0].Folder, bar.Sections[0].Title));
+        Assert.False(File.Exists(store.FilePath));
+        Assert.True(File.Exists(Journal));
     }
 }

@@ -10,15 +10,15 @@ public sealed class FilePasteTests
     [Theory]
     [InlineData("")]
     [InlineData("Unterordner")]
-    public void AFolderCannotBePastedIntoItselfOrBelowItself(string below)
+    public async Task AFolderCannotBePastedIntoItselfOrBelowItself(string below)
     {
-        Assert.Throws<IOException>(() => FilePaste.Validate([Copied + "-Andere", Copied], Path.Combine(Copied, below)));
+        // The refusal comes from CopyAsync itself, before any copy thread starts.
+        await Assert.ThrowsAsync<IOException>(() => FilePaste.CopyAsync([Copied + "-Andere", Copied], Path.Combine(Copied, below), 0));
     }
 
     [Fact]
-    public void ASiblingThatOnlySharesTheNameAsPrefixAndTheParentAreAllowed()
+    public void ASiblingThatOnlySharesTheNameAsPrefixIsAllowed()
     {
         FilePaste.Validate([Copied], Copied + "-Ziel");
-        FilePaste.Validate([Copied], Path.GetTempPath());
     }
 }

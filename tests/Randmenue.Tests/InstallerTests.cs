@@ -81,35 +81,39 @@ public sealed class InstallerTests : IDisposable
     [InlineData("/etc/passwd")]
     [InlineData("Randmenue.exe:stream")]
     [InlineData("../outside.txt")]
+    [InlineData("../AppX/f")] // a sibling that only shares the folder's name as a prefix
     public void FileInRefusesPathsOutsideTheFolder(string relative) =>
-        Assert.Throws<InvalidDataException>(() => InstallerEngine.FileIn(temp, relative));
+        Assert.Throws<InvalidDataException>(() => InstallerEngine.FileIn(Path.Combine(temp, "App"), relative));
 
     [Theory]
-    [InlineData(false, false)]
-    [InlineData(true, false)]
-    [InlineData(false, true)]
-    public void ReadManifestRefusesForeignManifests(bool otherProduct, bool otherFolder)
+    [InlineData(false, false, false)]
+    [InlineData(true, false, false)]
+    [InlineData(false, true, false)]
+    [InlineData(false, false, true)]
+    public void ReadManifestRefusesForeignManifests(bool otherProduct, bool otherFolder, bool fileOutside)
     {
         var manifest = new InstallManifest
         {
             ProductId = otherProduct ? Guid.NewGuid().ToString().ToUpperInvariant() : Product.Id,
             Directory = otherFolder ? Path.Combine(temp, "elsewhere") : temp,
-            Files = [new OwnedFile("Randmenue.exe", "00", 1)]
+            Files = [new OwnedFile(fileOutside ? "../Randmenue.exe" : "Randmenue.exe", "00", 1)]
         };
         File.WriteAllText(Path.Combine(temp, Product.ManifestName), JsonSerializer.Serialize(manifest, Product.Json));
-        if (otherProduct || otherFolder)
+        if (otherProduct || otherFolder || fileOutside)
             Assert.Throws<InvalidDataException>(() => Engine().ReadManifest(temp));
         else
             Assert.Equal(temp, Engine().ReadManifest(temp)!.Directory);
     }
 
     [Fact]
-    public void ValidateTargetRefusesDriveRootAndForeignFolder()
+    public void ValidateTargetRefusesDriveRootForeignFolderAndAnotherFolderOnUpdate()
     {
         var engine = Engine();
-        Assert.Throws<IOException>(() => engine.ValidateTarget(Path.GetPathRoot(temp)!, null));
+        var root = Assert.Throws<IOException>(() => engine.ValidateTarget(Path.GetPathRoot(temp)!, null));
+        Assert.Equal("Bitte einen eigenen Programmordner auswählen.", root.Message);
         var target = Directory.CreateDirectory(Path.Combine(temp, "Randmenue")).FullName;
         engine.ValidateTarget(target, null);
+        Assert.Throws<IOException>(() => engine.ValidateTarget(target, new Installed(Path.Combine(temp, "Alt"), "1.0.0", false, new InstallManifest())));
         File.WriteAllText(Path.Combine(target, "fremd.txt"), "");
         Assert.Throws<IOException>(() => engine.ValidateTarget(target, null));
     }

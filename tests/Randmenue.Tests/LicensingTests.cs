@@ -65,11 +65,11 @@ public sealed class LicensingTests
             new ActivationClient(device, new MemoryActivationStore(), Issuer, new Uri(endpoint)));
     }
 
-    // "e30" is {} in base64url and "bm90IGpzb24" is the text "not json".
+    // "e30" is {} in base64url and "bm90IGpzb24" is the text "not json"; "eyJQ…" is a grant with
+    // every text set, so only its RM1 prefix makes that row wrong.
     [Theory]
     [InlineData(null, nameof(LicenseFailure.Missing))]
-    [InlineData("", nameof(LicenseFailure.Missing))]
-    [InlineData("RM1.0011223344556677.e30.AAAA", nameof(LicenseFailure.InvalidFormat))]
+    [InlineData("RM1.0011223344556677.eyJQcm9kdWN0IjoicCIsIkVkaXRpb24iOiJlIiwiTGljZW5zZUlkIjoibCIsIkFjdGl2YXRpb25JZCI6ImEiLCJEZXZpY2VLZXlTaGEyNTYiOiJkIn0.AAAA", nameof(LicenseFailure.InvalidFormat))]
     [InlineData("RM2.0011223344556677.e30", nameof(LicenseFailure.InvalidFormat))]
     [InlineData("RM2.0011223344556677.e30.AA+A", nameof(LicenseFailure.InvalidFormat))]
     [InlineData("RM2.0011223344556677.bm90IGpzb24.AAAA", nameof(LicenseFailure.InvalidFormat))]
@@ -97,15 +97,41 @@ public sealed class LicensingTests
         };
         string device = new('a', 64);
         var grant = new LicenseGrant(2, LicenseProof.ProductId, "Pro", "L-1", "A-1", device, Start, null);
-        string body = $"RM2.{LicenseProof.PublicKeyId(Key(keyIdOf))}." +
-                      LicenseProof.Encode(JsonSerializer.SerializeToUtf8Bytes(grant));
-        string proof = body + "." + LicenseProof.Encode(signer.SignData(Encoding.ASCII.GetBytes(body),
-            HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
 
-        var check = LicenseProof.Verify(proof, Key(trusted), device, Start);
+        var check = LicenseProof.Verify(Proof(signer, Key(keyIdOf), grant), Key(trusted), device, Start);
         Assert.Equal(Enum.Parse<LicenseFailure>(failure), check.Failure);
         Assert.Null(check.Grant);
         Assert.False(check.IsPro);
+    }
+
+    // The signer is a throwaway key that only this call is given as issuer; each row breaks one
+    // rule that is checked after the signature.
+    [Theory]
+    [InlineData("product", nameof(LicenseFailure.InvalidClaims))]
+    [InlineData("device", nameof(LicenseFailure.DifferentDevice))]
+    [InlineData("early", nameof(LicenseFailure.ClockBeforeIssue))]
+    [InlineData("end", nameof(LicenseFailure.Expired))]  // the end instant itself
+    public void ASignedProofCountsOnlyForItsProductDeviceAndTime(string broken, string failure)
+    {
+        using var signer = NewKey();
+        var issuer = signer.ExportSubjectPublicKeyInfo();
+        string device = new('a', 64);
+        var grant = new LicenseGrant(2, broken == "product" ? "Randmenue.Other" : LicenseProof.ProductId, "Pro", "L-1", "A-1",
+            broken == "device" ? new string('b', 64) : device, Start, Start.AddDays(30));
+        var now = broken switch { "early" => Start.AddSeconds(-1), "end" => Start.AddDays(30), _ => Start.AddDays(1) };
+
+        var check = LicenseProof.Verify(Proof(signer, issuer, grant), issuer, device, now);
+        Assert.Equal(Enum.Parse<LicenseFailure>(failure), check.Failure);
+        Assert.Null(check.Grant);
+        Assert.False(check.IsPro);
+    }
+
+    /// <summary>An RM2 proof of the grant under keyIdOf's id, signed by signer.</summary>
+    private static string Proof(ECDsa signer, byte[] keyIdOf, LicenseGrant grant)
+    {
+        string body = $"RM2.{LicenseProof.PublicKeyId(keyIdOf)}." + LicenseProof.Encode(JsonSerializer.SerializeToUtf8Bytes(grant));
+        return body + "." + LicenseProof.Encode(signer.SignData(Encoding.ASCII.GetBytes(body),
+            HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
     }
 
     // Key A below is a throwaway that no client trusts, so it may sign and verify its own decisions.

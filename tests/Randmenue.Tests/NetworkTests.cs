@@ -18,6 +18,8 @@ public sealed class NetworkTests
         Assert.True(!placeholder.Ready && placeholder.IsNetwork);
         Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref queries) == 1, 2000));
         for (var i = 0; i < 20; i++) probe.Read();
+        // While the first query is outstanding, no second one may start.
+        Assert.False(SpinWait.SpinUntil(() => Volatile.Read(ref queries) > 1, 200));
         release.Set();
 
         Assert.True(SpinWait.SpinUntil(() => probe.Read().Ready, 2000));
@@ -63,9 +65,11 @@ public sealed class NetworkTests
 
         Assert.True(SpinWait.SpinUntil(() => !discovery.Snapshot.Searching, 2000));
         Assert.Equal("Test-NAS", discovery.Snapshot.Computers.Single().Name);
-        // A finished query holds off unforced refreshes, such as the dashboard's timer.
+        // A finished query holds off unforced refreshes, such as the dashboard's timer: a started
+        // one would raise the revision before Refresh returns.
+        var revision = discovery.Snapshot.Revision;
         discovery.Refresh();
-        Assert.Equal(1, Volatile.Read(ref queries));
+        Assert.Equal((revision, 1), (discovery.Snapshot.Revision, Volatile.Read(ref queries)));
     }
 
     [Fact]

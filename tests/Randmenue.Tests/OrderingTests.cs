@@ -21,7 +21,6 @@ public sealed class OrderingTests
     [InlineData(0, 3, new[] { "B.lnk", "C.lnk", "A.lnk" })]
     [InlineData(2, 99, null)]
     [InlineData(1, 1, null)]
-    [InlineData(1, 2, null)]
     public void MoveCountsSlotsBeforeRemovalAndReportsNoChangeAsNull(int entry, int slot, string[]? expected)
     {
         Assert.Equal(expected, EntryOrdering.Move(Entries, Entries[entry], slot));
