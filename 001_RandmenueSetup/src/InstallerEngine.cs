@@ -71,9 +71,9 @@ internal sealed class InstallerEngine
             var root = (key.GetValue("InstallLocation") ?? key.GetValue("Inno Setup: App Path")) as string;
             if (string.IsNullOrWhiteSpace(root)) throw new InvalidDataException("Der vorhandene Programmeintrag enthält keinen Installationspfad.");
             root = Normalize(root);
-            // The manifest is optional for legacy entries and while an interrupted run is pending,
-            // because a rollback may have removed it or it may never have existed.
-            var manifest = ReadManifest(root, !candidate.legacy && !HasPending(root));
+            // The manifest is optional here: a legacy entry never had one, a rollback may have
+            // removed it, and a deleted one must not block the repair that Uninstall asks for.
+            var manifest = ReadManifest(root, false);
             return new Installed(root, key.GetValue("DisplayVersion") as string ?? "0.0.0", candidate.legacy, manifest);
         }
         return null;

@@ -189,7 +189,7 @@ sealed class BarWindow : Window
         clockTimer.Tick += (_, _) => UpdateClock();
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.F5) Reload();
+            if (e.Key == Key.F5) { ShellItems.ClearIcons(); StartWatcher(); Reload(); }
             if (e.Key == Key.Escape) openMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
         };
         Rebuild();
@@ -388,7 +388,7 @@ sealed class BarWindow : Window
         {
             var trigger = new Trigger { Property = property, Value = true };
             trigger.Setters.Add(new Setter(Border.BackgroundProperty,
-                FindResource("Accent"), "Edge"));
+                new DynamicResourceExtension("Accent"), "Edge"));
             template.Triggers.Add(trigger);
         }
         EdgeResizeGrip.Template = template;
