@@ -189,7 +189,7 @@ sealed class BarWindow : Window
         clockTimer.Tick += (_, _) => UpdateClock();
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == Key.F5) { ShellItems.ClearIcons(); StartWatcher(); Reload(); }
+            if (e.Key == Key.F5) Refresh();
             if (e.Key == Key.Escape) openMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
         };
         Rebuild();
@@ -1532,6 +1532,9 @@ sealed class BarWindow : Window
         });
     }
 
+    /// <summary>F5 and the menu's refresh: fresh icons, rebuilt watchers (clearing their error), reloaded bands.</summary>
+    void Refresh() { ShellItems.ClearIcons(); StartWatcher(); Reload(); }
+
     void StartWatcher()
     {
         // The error text is reset before the watchers are rebuilt. If a folder is still
@@ -1857,7 +1860,7 @@ sealed class BarWindow : Window
                 height.Items.Add(Item(px + " px", () => { Model.Height = px; Apply(); }, Model.Height == px));
             menu.Items.Add(height);
         }
-        menu.Items.Add(Item("Aktualisieren · F5", () => { ShellItems.ClearIcons(); StartWatcher(); Reload(); }));
+        menu.Items.Add(Item("Aktualisieren · F5", Refresh));
         menu.Items.Add(Item("Leiste als Bild kopieren", () => ExportScreenshot(false)));
         menu.Items.Add(Item("Screenshot der Leiste speichern …", () => ExportScreenshot(true)));
         menu.Items.Add(new Separator());
