@@ -91,7 +91,7 @@ internal sealed class InstallerEngine
             {
                 NoReparse(marker);
                 var journal = JsonSerializer.Deserialize<Journal>(File.ReadAllText(marker), Product.Json);
-                if (journal?.ProductId == "DCC66BAA-B67E-447E-9D8A-5359B796916A" && Same(journal.Target, root) && !journal.Completed) return true;
+                if (journal?.ProductId == Product.Id && Same(journal.Target, root) && !journal.Completed) return true;
             }
             catch (JsonException) { }
         }
@@ -100,14 +100,14 @@ internal sealed class InstallerEngine
 
     internal InstallManifest? ReadManifest(string root, bool required = true)
     {
-        string path = Path.Combine(root, "randmenue-install.json");
+        string path = Path.Combine(root, Product.ManifestName);
         if (!File.Exists(path))
         {
             if (required) throw new InvalidDataException("Die Randmenü-Installationsdaten fehlen. Bitte den aktuellen Installer zur Reparatur starten.");
             return null;
         }
         var manifest = JsonSerializer.Deserialize<InstallManifest>(File.ReadAllText(path), Product.Json) ?? throw new InvalidDataException("Installationsdaten sind beschädigt.");
-        if (manifest.ProductId != "DCC66BAA-B67E-447E-9D8A-5359B796916A" || !Same(manifest.Directory, root)) throw new InvalidDataException("Die Installationsdaten gehören nicht zu diesem Randmenü.");
+        if (manifest.ProductId != Product.Id || !Same(manifest.Directory, root)) throw new InvalidDataException("Die Installationsdaten gehören nicht zu diesem Randmenü.");
         foreach (var file in manifest.Files) FileIn(root, file.Name);
         return manifest;
     }
@@ -226,7 +226,7 @@ internal sealed class InstallerEngine
 
     private void Rollback(string workspace, Journal journal)
     {
-        if (journal.ProductId != "DCC66BAA-B67E-447E-9D8A-5359B796916A") throw new InvalidDataException("Fremde Installationssicherung.");
+        if (journal.ProductId != Product.Id) throw new InvalidDataException("Fremde Installationssicherung.");
         // Changes are undone newest first, so a path changed twice gets back the state it had
         // before its first change.
         for (int i = journal.Files.Count - 1; i >= 0; i--)
@@ -288,7 +288,7 @@ internal sealed class InstallerEngine
             if (!File.Exists(marker)) continue;
             NoReparse(marker);
             var journal = JsonSerializer.Deserialize<Journal>(File.ReadAllText(marker), Product.Json)!;
-            if (journal.ProductId != "DCC66BAA-B67E-447E-9D8A-5359B796916A" || !Same(journal.Target, root)) continue;
+            if (journal.ProductId != Product.Id || !Same(journal.Target, root)) continue;
             // A completed journal only needs its workspace removed. An incomplete one means a run
             // ended midway and is undone first.
             if (!journal.Completed) { Report(2, "Unterbrochene Installation wird zurückgesetzt …"); Rollback(backup, journal); }
@@ -373,9 +373,9 @@ internal sealed class InstallerEngine
             key.SetValue("Publisher", "Beispiel Software");
             key.SetValue("InstallLocation", root);
             key.SetValue("DisplayIcon", Path.Combine(root, "Randmenue.exe"));
-            key.SetValue("UninstallString", Quote(Path.Combine(root, "Randmenue.Setup.exe")) + " --uninstall");
-            key.SetValue("QuietUninstallString", Quote(Path.Combine(root, "Randmenue.Setup.exe")) + " --uninstall --silent");
-            key.SetValue("ModifyPath", Quote(Path.Combine(root, "Randmenue.Setup.exe")) + " --repair");
+            key.SetValue("UninstallString", Quote(Path.Combine(root, Product.SetupName)) + " --uninstall");
+            key.SetValue("QuietUninstallString", Quote(Path.Combine(root, Product.SetupName)) + " --uninstall --silent");
+            key.SetValue("ModifyPath", Quote(Path.Combine(root, Product.SetupName)) + " --repair");
             key.SetValue("NoModify", 0, RegistryValueKind.DWord);
             key.SetValue("NoRepair", 0, RegistryValueKind.DWord);
             // Sizes are summed in bytes and stored in KiB, capped at int.MaxValue to fit a DWORD;
@@ -431,8 +431,8 @@ internal sealed class InstallerEngine
             File.Delete(Path.Combine(stage, "payload-manifest.json"));
             // A copy of the running setup is installed too, so the uninstall and repair entries
             // have a program to run.
-            var setupCopy = Path.Combine(stage, "Randmenue.Setup.exe"); File.Copy(Environment.ProcessPath!, setupCopy);
-            expected.Add(new OwnedFile("Randmenue.Setup.exe", Hash(setupCopy), new FileInfo(setupCopy).Length));
+            var setupCopy = Path.Combine(stage, Product.SetupName); File.Copy(Environment.ProcessPath!, setupCopy);
+            expected.Add(new OwnedFile(Product.SetupName, Hash(setupCopy), new FileInfo(setupCopy).Length));
             journal = NewJournal(root); SaveJournal(workspace, journal);
             // The recovery marker is written after the first journal save, so Detect finds a
             // pending run as soon as changes may begin.
@@ -470,16 +470,16 @@ internal sealed class InstallerEngine
                 if (i == 0 && !desktop) { if (File.Exists(path)) Replace(workspace, journal, path, null, true); continue; }
                 // The shortcut is built in the stage first, so Replace can journal and move it
                 // like any other file. Index 3 starts uninstall, and index 2 opens the guide.
-                var temp = Path.Combine(stage, "shortcut-" + i + ".lnk"); var target = i == 3 ? Path.Combine(root, "Randmenue.Setup.exe") : i == 2 ? Path.Combine(root, "Anleitung.txt") : Path.Combine(root, "Randmenue.exe");
+                var temp = Path.Combine(stage, "shortcut-" + i + ".lnk"); var target = i == 3 ? Path.Combine(root, Product.SetupName) : i == 2 ? Path.Combine(root, "Anleitung.txt") : Path.Combine(root, "Randmenue.exe");
                 Shortcut(temp, target, i == 3 ? "--uninstall" : "", Path.Combine(root, "Randmenue.exe"));
                 Replace(workspace, journal, path, temp, true); next.Shortcuts.Add(path);
             }
             SetStartup(root, startup);
             Register(root, next);
-            var manifestFile = Path.Combine(stage, "randmenue-install.json"); File.WriteAllText(manifestFile, JsonSerializer.Serialize(next, Product.Json));
+            var manifestFile = Path.Combine(stage, Product.ManifestName); File.WriteAllText(manifestFile, JsonSerializer.Serialize(next, Product.Json));
             // The manifest is written last, so a readable manifest means every earlier step
             // finished.
-            Replace(workspace, journal, "randmenue-install.json", manifestFile);
+            Replace(workspace, journal, Product.ManifestName, manifestFile);
             // Once Completed is saved, a crash afterwards only leaves a workspace that Recover
             // deletes without rolling back.
             journal.Completed = true; SaveJournal(workspace, journal); completed = true;
@@ -537,7 +537,7 @@ internal sealed class InstallerEngine
             // The program entry and autostart are changed after the journal snapshot, so Rollback
             // restores both.
             Registry.CurrentUser.DeleteSubKeyTree(Paths.RegistryKey, false);
-            Replace(workspace, journal, "randmenue-install.json", null);
+            Replace(workspace, journal, Product.ManifestName, null);
             journal.Completed = true; SaveJournal(workspace, journal); completed = true;
             // Cleanup after Completed is not journaled. A failure here does not bring back the
             // removed files.
