@@ -472,7 +472,7 @@ sealed class BarWindow : Window
             // The width ranges from 160 to at most 960 DIPs, leaving 96 DIPs of screen free.
             // Example: on a 1280 px screen at 100 %, the limit is min(960, 1184) = 960. At 200 %
             // it is min(960, 640 − 96) = 544.
-            var maximum = Math.Max(160, Math.Min(960,
+            var maximum = Math.Max(160, Math.Min(BarSettings.MaximumWidth,
                 (int)(bounds.Width / resizeDpi.DpiScaleX) - 96));
             Model.Width = Math.Clamp((int)Math.Round(originalWidth + delta), 160, maximum);
         }
@@ -482,7 +482,7 @@ sealed class BarWindow : Window
                 * (Model.Edge == DockEdge.Bottom ? -1 : 1);
             // The height ranges from 120 to at most 640 DIPs. Example: a 1080 px screen at 150 %
             // gives min(640, 720 − 96) = 624.
-            var maximum = Math.Max(120, Math.Min(640,
+            var maximum = Math.Max(120, Math.Min(BarSettings.MaximumHeight,
                 (int)(bounds.Height / resizeDpi.DpiScaleY) - 96));
             Model.Height = Math.Clamp((int)Math.Round(originalHeight + delta), 120, maximum);
         }
@@ -553,7 +553,7 @@ sealed class BarWindow : Window
         entryLabels.Clear();
         entries.Children.Clear();
         foreach (var key in VisibleSectionKeys)
-            if (key == "$primary")
+            if (key == BarSettings.PrimarySection)
             {
                 AddBand(key, Model.Folder, Model.RootExtent, Model.RootExpandedExtent, Model.RootDisplay, (value, expanded) =>
                 {
@@ -586,8 +586,8 @@ sealed class BarWindow : Window
     {
         // Folder values "::computer" and "::network" select the drive and network dashboards
         // instead of a file listing.
-        bool computer = folder == "::computer";
-        bool network = folder == "::network";
+        bool computer = folder == BarSettings.ComputerSection;
+        bool network = folder == BarSettings.NetworkSection;
         // Unlike Reload, this lookup is case-sensitive. A section is found only when its stored
         // folder matches exactly.
         var section = primary ? null : Model.Sections.First(s => s.Folder == folder);
@@ -799,10 +799,10 @@ sealed class BarWindow : Window
     internal void AddComputerSection()
     {
         if (!app.IsPro) { app.ShowActivation(); return; }
-        if (Model.Sections.Any(s => s.Folder == "::computer")) return;
+        if (Model.Sections.Any(s => s.Folder == BarSettings.ComputerSection)) return;
         Model.Sections.Add(new()
         {
-            Folder = "::computer",
+            Folder = BarSettings.ComputerSection,
             Extent = 280,
             ExpandedExtent = 280
         });
@@ -813,10 +813,10 @@ sealed class BarWindow : Window
     internal void AddNetworkSection()
     {
         if (!app.IsPro) { app.ShowActivation(); return; }
-        if (Model.Sections.Any(s => s.Folder == "::network")) return;
+        if (Model.Sections.Any(s => s.Folder == BarSettings.NetworkSection)) return;
         Model.Sections.Add(new()
         {
-            Folder = "::network", HeadingIcon = "network", Extent = 240, ExpandedExtent = 240
+            Folder = BarSettings.NetworkSection, HeadingIcon = "network", Extent = 240, ExpandedExtent = 240
         });
         Reload();
         app.Save();
@@ -858,8 +858,8 @@ sealed class BarWindow : Window
     void ShowBandOptions(string folder, bool primary, FrameworkElement anchor)
     {
         var menu = NewMenu(anchor);
-        bool computer = folder == "::computer";
-        bool network = folder == "::network";
+        bool computer = folder == BarSettings.ComputerSection;
+        bool network = folder == BarSettings.NetworkSection;
         menu.Items.Add(Item(network ? "Windows-Netzwerkübersicht öffnen ↗"
             : computer ? "Arbeitsplatz im Explorer öffnen ↗"
             : "Ordner im Explorer öffnen ↗", () =>
@@ -868,7 +868,7 @@ sealed class BarWindow : Window
             else if (computer) ShellItems.OpenComputer();
             else ShellItems.Open(folder);
         }));
-        var key = primary ? "$primary" : folder;
+        var key = primary ? BarSettings.PrimarySection : folder;
         menu.Items.Add(Item("Überschrift und Symbol …", () => ShowCategoryAppearance(key)));
         menu.Items.Add(Item("Bereich umbenennen …", () => ShowRename(key)));
 
@@ -885,7 +885,7 @@ sealed class BarWindow : Window
                      (EntryDisplay.Default, "Wie für die gesamte Leiste")
                  })
             display.Items.Add(Item(label,
-                () => SetSectionDisplay(primary ? "$primary" : folder, value),
+                () => SetSectionDisplay(primary ? BarSettings.PrimarySection : folder, value),
                 currentDisplay == value));
         if (!computer && !network) menu.Items.Add(display);
         if (currentDisplay == EntryDisplay.Desktop && !computer && !network)
@@ -951,7 +951,7 @@ sealed class BarWindow : Window
     }
     internal string SectionTitle(string key)
     {
-        bool primary = key == "$primary";
+        bool primary = key == BarSettings.PrimarySection;
         var section =
             primary ? null : Model.Sections.First(
                 s => string.Equals(s.Folder, key, StringComparison.OrdinalIgnoreCase));
@@ -960,8 +960,8 @@ sealed class BarWindow : Window
             : section!.Folder;
         string? configuredTitle = primary ? Model.RootTitle : section!.Title;
         if (!string.IsNullOrWhiteSpace(configuredTitle)) return configuredTitle;
-        if (folder == "::computer") return "Arbeitsplatz";
-        if (folder == "::network") return "Netzwerk";
+        if (folder == BarSettings.ComputerSection) return "Arbeitsplatz";
+        if (folder == BarSettings.NetworkSection) return "Netzwerk";
         var name = Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar));
         return string.IsNullOrEmpty(name) ? folder : name;
     }
@@ -969,7 +969,7 @@ sealed class BarWindow : Window
     internal void SetSectionTitle(string key, string title)
     {
         title = BarSettings.NormalizeTitle(title);
-        if (key == "$primary") Model.RootTitle = title;
+        if (key == BarSettings.PrimarySection) Model.RootTitle = title;
         else
             Model.Sections.First(s => string.Equals(
                 s.Folder, key, StringComparison.OrdinalIgnoreCase)).Title = title;
@@ -1027,7 +1027,7 @@ sealed class BarWindow : Window
     {
         if (icon is not null && CategoryIcons.Normalize(icon) is null)
             throw new ArgumentException("Unbekanntes Kategoriesymbol.");
-        if (key == "$primary")
+        if (key == BarSettings.PrimarySection)
         {
             Model.RootTitle = BarSettings.NormalizeTitle(title);
             Model.RootHeadingIcon = icon;
@@ -1045,10 +1045,10 @@ sealed class BarWindow : Window
 
     void ShowCategoryAppearance(string key)
     {
-        var currentIcon = key == "$primary"
+        var currentIcon = key == BarSettings.PrimarySection
             ? Model.RootHeadingIcon
             : Model.Sections.First(s => s.Folder == key).HeadingIcon;
-        var folder = key == "$primary" ? Model.Folder : key;
+        var folder = key == BarSettings.PrimarySection ? Model.Folder : key;
         new CategoryEditorWindow(create: false, SectionTitle(key), currentIcon,
                 (name, selected) =>
                 {
@@ -1065,7 +1065,7 @@ sealed class BarWindow : Window
     {
         if (icon is not null && CategoryIcons.Normalize(icon) is null)
             throw new ArgumentException("Unbekanntes Kategoriesymbol.");
-        var folder = key == "$primary" ? Model.Folder : key;
+        var folder = key == BarSettings.PrimarySection ? Model.Folder : key;
         // Virtual sections and titles that have not changed only update their appearance. A
         // changed title on a real folder is passed to the app to rename it.
         if (folder.StartsWith("::", StringComparison.Ordinal)
@@ -1103,12 +1103,12 @@ sealed class BarWindow : Window
         var menu = NewMenu();
         foreach (var key in VisibleSectionKeys)
         {
-            var folder = key == "$primary"
+            var folder = key == BarSettings.PrimarySection
                 ? Model.Folder
                 : Model.Sections.First(
                     s => string.Equals(s.Folder, key, StringComparison.OrdinalIgnoreCase)).Folder;
             var entry = new MenuItem { Header = SectionTitle(key) };
-            string? sectionIcon = key == "$primary"
+            string? sectionIcon = key == BarSettings.PrimarySection
                 ? Model.RootHeadingIcon
                 : Model.Sections.First(s => s.Folder == key).HeadingIcon;
             if (CategoryIcons.Normalize(sectionIcon) is not null)
@@ -1117,13 +1117,13 @@ sealed class BarWindow : Window
             entry.SubmenuOpened += (_, e) =>
             {
                 if (e.Source != entry) return;
-                if (folder == "::network")
+                if (folder == BarSettings.NetworkSection)
                 {
                     entry.Items.Clear();
                     FillNetworkItems(entry.Items, entries.Children.OfType<FolderBand>()
                         .FirstOrDefault(b => b.SectionKey == key)?.Network);
                 }
-                else if (folder != "::computer")
+                else if (folder != BarSettings.ComputerSection)
                     FillMenu(entry.Items, folder);
                 else
                 {
@@ -1143,7 +1143,7 @@ sealed class BarWindow : Window
     {
         iconSize = BarSettings.ClampIconSize(iconSize);
         fontSize = BarSettings.ClampFontSize(fontSize);
-        if (key == "$primary") { Model.RootIconSize = iconSize; Model.RootFontSize = fontSize; }
+        if (key == BarSettings.PrimarySection) { Model.RootIconSize = iconSize; Model.RootFontSize = fontSize; }
         else
         {
             var s = Model.Sections.First(section =>
@@ -1157,7 +1157,7 @@ sealed class BarWindow : Window
 
     void ShowAppearance(string key, bool computer)
     {
-        bool primary = key == "$primary";
+        bool primary = key == BarSettings.PrimarySection;
         var section = primary ? null
             : Model.Sections.First(s => s.Folder == key);
         var display = primary ? Model.RootDisplay : section!.Display;
@@ -1174,18 +1174,18 @@ sealed class BarWindow : Window
 
     internal void SetSectionDisplay(string key, EntryDisplay display)
     {
-        if (key == "$primary") Model.RootDisplay = display;
+        if (key == BarSettings.PrimarySection) Model.RootDisplay = display;
         else Model.Sections.First(s => string.Equals(
             s.Folder, key, StringComparison.OrdinalIgnoreCase)).Display = display;
         Reload();
         app.Save();
     }
 
-    List<string> ItemOrder(string key) => key == "$primary"
+    List<string> ItemOrder(string key) => key == BarSettings.PrimarySection
         ? Model.RootItemOrder
         : Model.Sections.First(s => string.Equals(s.Folder, key, StringComparison.OrdinalIgnoreCase)).ItemOrder;
 
-    Dictionary<string, DesktopPosition> DesktopPositions(string key) => key == "$primary"
+    Dictionary<string, DesktopPosition> DesktopPositions(string key) => key == BarSettings.PrimarySection
         ? Model.RootDesktopPositions
         : Model.Sections.First(s => string.Equals(s.Folder, key, StringComparison.OrdinalIgnoreCase))
             .DesktopPositions;
@@ -1211,7 +1211,7 @@ sealed class BarWindow : Window
 
     string? KeyForFolder(string folder)
     {
-        if (string.Equals(Model.Folder, folder, StringComparison.OrdinalIgnoreCase)) return "$primary";
+        if (string.Equals(Model.Folder, folder, StringComparison.OrdinalIgnoreCase)) return BarSettings.PrimarySection;
         return Model.Sections.FirstOrDefault(s => string.Equals(s.Folder, folder, StringComparison.OrdinalIgnoreCase))?.Folder;
     }
 
@@ -1226,7 +1226,7 @@ sealed class BarWindow : Window
 
     internal bool MoveEntry(string key, string path, int insertionSlot)
     {
-        var folder = key == "$primary" ? Model.Folder
+        var folder = key == BarSettings.PrimarySection ? Model.Folder
             : Model.Sections.First(s => string.Equals(s.Folder, key, StringComparison.OrdinalIgnoreCase)).Folder;
         // A null result means the move changed nothing. In that case the saved order is left as it
         // is.

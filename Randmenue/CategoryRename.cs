@@ -48,14 +48,14 @@ internal static class CategoryRename
         {
             list(bar.RootItemOrder, rewriteEntry(bar.Folder)); set(bar.Folder, map(bar.Folder), value => bar.Folder = value);
             list(bar.SectionOrder, map); list(bar.HiddenEntries, map);
-            if (bar.Id == intent.BarId && intent.SectionKey == "$primary") { set(bar.RootTitle, intent.Title, value => bar.RootTitle = value); set(bar.RootHeadingIcon, intent.Icon, value => bar.RootHeadingIcon = value); }
+            if (bar.Id == intent.BarId && intent.SectionKey == BarSettings.PrimarySection) { set(bar.RootTitle, intent.Title, value => bar.RootTitle = value); set(bar.RootHeadingIcon, intent.Icon, value => bar.RootHeadingIcon = value); }
             foreach (var section in bar.Sections)
             {
                 // Sections whose folder starts with "::" are not real folders and keep their
                 // paths.
                 if (section.Folder.StartsWith("::", StringComparison.Ordinal)) continue;
                 list(section.ItemOrder, rewriteEntry(section.Folder));
-                var target = bar.Id == intent.BarId && intent.SectionKey != "$primary" && (Same(section.Folder, source) || Same(section.Folder, destination));
+                var target = bar.Id == intent.BarId && intent.SectionKey != BarSettings.PrimarySection && (Same(section.Folder, source) || Same(section.Folder, destination));
                 set(section.Folder, map(section.Folder), value => section.Folder = value);
                 if (target) { set(section.Title, intent.Title, value => section.Title = value); set(section.HeadingIcon, intent.Icon, value => section.HeadingIcon = value); }
             }
@@ -67,7 +67,7 @@ internal static class CategoryRename
     internal static string Execute(Settings settings, SettingsStore store, BarSettings bar, string key, string title, string icon, Action<Settings>? persist = null)
     {
         title = CategoryFolders.ValidateName(title);
-        var source = Canonical(key == "$primary" ? bar.Folder : bar.Sections.First(s => s.Folder == key).Folder);
+        var source = Canonical(key == BarSettings.PrimarySection ? bar.Folder : bar.Sections.First(s => s.Folder == key).Folder);
         var parent = Path.GetDirectoryName(source) ?? throw new IOException("Eine Laufwerkswurzel kann nicht umbenannt werden.");
         var intent = new Intent(source, Path.Combine(parent, title), Path.Combine(parent, ".randmenue-rename-" + Guid.NewGuid().ToString("N")), bar.Id, key, title, icon);
         Validate(intent);

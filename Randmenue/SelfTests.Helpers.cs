@@ -38,7 +38,7 @@ internal static partial class SelfTests
     private static Button? FindButton(DependencyObject root, string name) =>
         Descendants(root).OfType<Button>().FirstOrDefault(button => AutomationProperties.GetName(button) == name);
 
-    private static FolderBand? FindBand(DependencyObject root) => FindBands(root).FirstOrDefault(band => band.SectionKey == "$primary");
+    private static FolderBand? FindBand(DependencyObject root) => FindBands(root).FirstOrDefault(band => band.SectionKey == BarSettings.PrimarySection);
 
     private static IEnumerable<FolderBand> FindBands(DependencyObject root) => Descendants(root).OfType<FolderBand>();
 

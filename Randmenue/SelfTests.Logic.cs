@@ -84,7 +84,7 @@ static partial class SelfTests
             // prefix "Alt" with "AltSuffix", and it must stay unchanged.
             var renamed = new BarSettings { Folder = categoryInstall, RootItemOrder = ["Alt", "Andere"],
                 Sections = { new FolderSectionSettings { Folder = oldFolder, Extent = 177, HeadingIcon = "star" }, new FolderSectionSettings { Folder = childFolder } },
-                SectionOrder = [oldFolder, childFolder, "$primary"], HiddenEntries = [Path.Combine(childFolder, "Original.txt"), oldFolder + @"Suffix\Unverändert.txt"] };
+                SectionOrder = [oldFolder, childFolder, BarSettings.PrimarySection], HiddenEntries = [Path.Combine(childFolder, "Original.txt"), oldFolder + @"Suffix\Unverändert.txt"] };
             // A second bar rooted at the same category checks that a rename reaches every bar,
             // while its custom RootTitle must not be replaced by the new name.
             var secondary = new BarSettings { Folder = oldFolder, RootTitle = "Eigene Beschriftung",
@@ -163,7 +163,7 @@ static partial class SelfTests
             settings.Bars[0].Width = 999;
             store.Save(settings);
             // A saved width of 999 is clamped to the maximum of 960 when loading.
-            Check(store.Load().Bars[0].Width == 960, "Out-of-range width is clamped");
+            Check(store.Load().Bars[0].Width == BarSettings.MaximumWidth, "Out-of-range width is clamped");
             // The primary file is corrupted on purpose; the previous save left width 320 in the
             // .bak file, so recovery must read 320 from there.
             File.WriteAllText(store.FilePath, "{broken json");

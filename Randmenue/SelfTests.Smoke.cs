@@ -208,15 +208,15 @@ static partial class SelfTests
                 var optionsOrigin = optionsCategoryButton.TranslatePoint(new Point(), probe).X;
                 Check(creationOrigin < optionsOrigin,
                     "The new plus button is placed immediately before the three-dot options button");
-                ((BarWindow)probe).SetCategoryAppearance("$primary", "Mein Menü", "star");
+                ((BarWindow)probe).SetCategoryAppearance(BarSettings.PrimarySection, "Mein Menü", "star");
                 // The "$primary" key addresses the band for the main folder. The title is set back
                 // to empty straight after the check so that later lookups by folder name still
                 // match.
                 var labelledPrimary = FindBand(probe);
                 Check(labelledPrimary.HeadingIconId == "star"
-                        && ((BarWindow)probe).SectionTitle("$primary") == "Mein Menü",
+                        && ((BarWindow)probe).SectionTitle(BarSettings.PrimarySection) == "Mein Menü",
                     "Existing category headers display the chosen icon and custom title");
-                ((BarWindow)probe).SetCategoryAppearance("$primary", "", null);
+                ((BarWindow)probe).SetCategoryAppearance(BarSettings.PrimarySection, "", null);
                 // 160 is used as the narrowest toolbar width here. The original width is restored
                 // afterwards so the resize checks further down start from the default.
                 var originalBarWidth = smokeSettings.Width;
@@ -480,14 +480,14 @@ static partial class SelfTests
                 ((BarWindow)probe).AddComputerSection();
                 // "::computer" is the virtual key of the drive dashboard section, not a path on
                 // disk.
-                Check(smokeSettings.Sections.Count(s => s.Folder == "::computer") == 1,
+                Check(smokeSettings.Sections.Count(s => s.Folder == BarSettings.ComputerSection) == 1,
                     "Adding Arbeitsplatz pins a single storage dashboard without creating filesystem entries");
                 // Drive cards load asynchronously, so the test waits for a positive
                 // DisplayedDriveCount.
                 await WaitFor(() => FindDashboard(probe) is { DisplayedDriveCount: > 0 });
                 Check(FindDashboard(probe)?.DisplayedDriveCount > 0,
                     "Arbeitsplatz loads live drive cards asynchronously inside its own reorderable band");
-                var computerBand = FindBands(probe).Single(b => b.SectionKey == "::computer");
+                var computerBand = FindBands(probe).Single(b => b.SectionKey == BarSettings.ComputerSection);
                 ((BarWindow)probe).FillSection(computerBand);
                 await Task.Delay(100);
                 // The band's bottom edge must lie within the last 100 pixels of the window after
@@ -495,7 +495,7 @@ static partial class SelfTests
                 var computerBottom = computerBand.TranslatePoint(new Point(0,
                     computerBand.ActualHeight), probe).Y;
                 Check(computerBottom <= probe.ActualHeight && computerBottom >= probe.ActualHeight - 100
-                        && !smokeSettings.Sections.Single(s => s.Folder == "::computer").AutoFit,
+                        && !smokeSettings.Sections.Single(s => s.Folder == BarSettings.ComputerSection).AutoFit,
                     "Fill-to-bottom reaches the usable bottom of the toolbar and preserves the chosen height");
 
                 // A separate store inside the temporary folder keeps these round trips away from
@@ -504,7 +504,7 @@ static partial class SelfTests
                 var dashboardSettings = new Settings();
                 dashboardSettings.Bars.Add(smokeSettings);
                 dashboardStore.Save(dashboardSettings);
-                Check(dashboardStore.Load().Bars.Single().Sections.Any(s => s.Folder == "::computer"),
+                Check(dashboardStore.Load().Bars.Single().Sections.Any(s => s.Folder == BarSettings.ComputerSection),
                     "Arbeitsplatz remains pinned after reloading settings");
                 // FitContent brings the drive band back to its content size, so it does not take
                 // up the room needed by the overflow test.
@@ -631,7 +631,7 @@ static partial class SelfTests
                 // than 100 pixels.
                 Check(Math.Abs(pinnedOrigin.Y - liveOrigin.Y) < 0.5 && liveOrigin.X > pinnedOrigin.X + 100,
                     "A wide vertical toolbar arranges filename entries in two readable columns");
-                ((BarWindow)probe).SetSectionDisplay("$primary", EntryDisplay.IconsOnly);
+                ((BarWindow)probe).SetSectionDisplay(BarSettings.PrimarySection, EntryDisplay.IconsOnly);
                 await WaitFor(() => FindButton(probe, "Angeheftet.txt") is { Content: Image });
                 pinnedOrigin = FindButton(probe, "Angeheftet.txt")!.TranslatePoint(new Point(), probe);
                 liveOrigin = FindButton(probe, "Live-Aktualisierung.txt")!.TranslatePoint(new Point(), probe);
@@ -640,7 +640,7 @@ static partial class SelfTests
                 // At a width of 240 the filename entries must fall back to one column, with equal
                 // X and a growing Y.
                 columnSettings.Width = 240;
-                ((BarWindow)probe).SetSectionDisplay("$primary", EntryDisplay.SmallIconsWithText);
+                ((BarWindow)probe).SetSectionDisplay(BarSettings.PrimarySection, EntryDisplay.SmallIconsWithText);
                 ((BarWindow)probe).Apply();
                 await WaitFor(() => FindButton(probe, "Angeheftet.txt") is { Content: Grid });
                 pinnedOrigin = FindButton(probe, "Angeheftet.txt")!.TranslatePoint(new Point(), probe);
@@ -898,13 +898,13 @@ static partial class SelfTests
                 ((BarWindow)probe).AddNetworkSection();
                 ((BarWindow)probe).AddNetworkSection();
                 probe.UpdateLayout();
-                var configuredNetwork = managedSettings.Sections.Count(s => s.Folder == "::network");
+                var configuredNetwork = managedSettings.Sections.Count(s => s.Folder == BarSettings.NetworkSection);
                 Check(configuredNetwork == 1 && FindButton(probe, "Windows-Netzwerkübersicht öffnen") is not null
-                        && FindBands(probe).Single(b => b.SectionKey == "::network").Dashboard is null,
+                        && FindBands(probe).Single(b => b.SectionKey == BarSettings.NetworkSection).Dashboard is null,
                     "Network appears once as a separate category with its own Windows overview button");
-                ((BarWindow)probe).ApplyCategoryEdit("::network", "Heimnetz", "network");
-                Check(((BarWindow)probe).SectionTitle("::network") == "Heimnetz"
-                        && managedSettings.Sections.Any(s => s.Folder == "::network"),
+                ((BarWindow)probe).ApplyCategoryEdit(BarSettings.NetworkSection, "Heimnetz", "network");
+                Check(((BarWindow)probe).SectionTitle(BarSettings.NetworkSection) == "Heimnetz"
+                        && managedSettings.Sections.Any(s => s.Folder == BarSettings.NetworkSection),
                     "Virtual network headings can be renamed without moving a filesystem folder");
                 probe.UpdateLayout();
                 var capturePath = Path.Combine(AppContext.BaseDirectory, "test-results", "categories");
