@@ -621,7 +621,7 @@ sealed class BarWindow : Window
             {
                 if (computer || network) { e.Effects = DragDropEffects.None; e.Handled = true; }
                 else AddDropped(e, target, foldersAsSections: true);
-            }, network ? (FrameworkElement?)networkContent : dashboard,
+            }, network ? networkContent : dashboard,
             SectionTitle(key),
             iconSize, fontSize, autoFit,
             value =>
@@ -1733,7 +1733,7 @@ sealed class BarWindow : Window
             || Path.GetExtension(path).Equals(".url", StringComparison.OrdinalIgnoreCase);
         var selection = entries.Children.OfType<FolderBand>()
             .FirstOrDefault(
-                b => ((Visual)b).IsAncestorOf(anchor))?.Selection;
+                b => b.IsAncestorOf(anchor))?.Selection;
         var paths = selection?.CopyPaths(path) ?? new[] { path };
         var copyEntry = Item(paths.Count > 1
             ? $"{paths.Count} Einträge kopieren"

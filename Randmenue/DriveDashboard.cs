@@ -235,7 +235,6 @@ internal sealed partial class DriveDashboard : UserControl
         var color = fraction >= .9 ? Color.FromRgb(255, 135, 142)
                     : fraction >= .75 ? Color.FromRgb(255, 203, 119)
                     : ((SolidColorBrush)FindResource("Accent")).Color;
-        var meterColor = new SolidColorBrush(color);
 
         var card = new StackPanel { Margin = new Thickness(6, 2, 6, 2) };
         var title = new DockPanel();

@@ -89,10 +89,9 @@ sealed class FolderBand : UserControl
         HeaderHeight = Math.Max(28, fontSize * 1.5 + 8);
         var box = new Grid(); box.RowDefinitions.Add(new() { Height = new(HeaderHeight) }); box.RowDefinitions.Add(new()); header = new Grid { Margin = new(2) };
         header.ColumnDefinitions.Add(new() { Width = new(28) }); header.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) }); header.ColumnDefinitions.Add(new() { Width = new(28) });
-        var leftGrip = MakeGrip(true);
-        headingResizeGrip = leftGrip;
-        leftGrip.HorizontalAlignment = HorizontalAlignment.Center;
-        header.Children.Add(leftGrip);
+        headingResizeGrip = MakeGrip(true);
+        headingResizeGrip.HorizontalAlignment = HorizontalAlignment.Center;
+        header.Children.Add(headingResizeGrip);
         overflow = new() { Content = "»", FontSize = 16, Padding = new(6, 0, 6, 0), ToolTip = "Ordnerinhalt als Menü anzeigen" };
         AutomationProperties.SetName(overflow, $"{label} · Inhalt als Menü");
         overflow.Click += (_, _) => { RefreshOverflow(); openMenu(folder, overflow); };
@@ -358,8 +357,7 @@ sealed class FolderBand : UserControl
         var indicator = horizontalFlow
             ? new Rect(insertAfter ? nearest.Bounds.Right : nearest.Bounds.Left, nearest.Bounds.Top, 3, nearest.Bounds.Height)
             : new Rect(0, insertAfter ? nearest.Bounds.Bottom : nearest.Bounds.Top, viewport.ActualWidth, 3);
-        var point2 = viewport.TranslatePoint(indicator.TopLeft, this);
-        return (nearest.Index + (insertAfter ? 1 : 0), new Rect(point2, indicator.Size));
+        return (nearest.Index + (insertAfter ? 1 : 0), new Rect(viewport.TranslatePoint(indicator.TopLeft, this), indicator.Size));
     }
     static double DistanceSquared(Rect rect, Point local)
     {

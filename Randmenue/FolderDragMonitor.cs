@@ -79,11 +79,9 @@ internal sealed class FolderDragMonitor : IDisposable
     {
         if (code >= 0 && !disposed)
         {
-            var data1 = Marshal.PtrToStructure<MouseData>(data);
-            var message1 = (int)message;
-            var location = data1.Point;
+            var location = Marshal.PtrToStructure<MouseData>(data).Point;
 
-            if (message1 == 0x201)
+            if (message == 0x201)
             {
                 downPoint = location;
                 downWindow = GetAncestor(WindowFromPoint(location), 2);
@@ -97,12 +95,12 @@ internal sealed class FolderDragMonitor : IDisposable
                 // press is dropped once its press has ended or another has begun.
                 dragSequence++;
             }
-            else if (message1 == 0x202)
+            else if (message == 0x202)
             {
                 mouseDown = false;
                 dragSequence++;
             }
-            else if (message1 == 0x200 && mouseDown && !probing && !movingWindow &&
+            else if (message == 0x200 && mouseDown && !probing && !movingWindow &&
                      (Math.Abs(location.X - downPoint.X) >= 10 || Math.Abs(location.Y - downPoint.Y) >= 10))
             {
                 // Set before the thread starts so further moves during the same press start no

@@ -347,7 +347,7 @@ static partial class SelfTests
             System.Windows.DataObject data = FileCopy.CreateData(original);
             // The input lists the same file twice; the drop list keeps first-seen order without
             // the duplicate.
-            Check(((System.Collections.IEnumerable)FileCopy.CreateData(new[] { original, subfolder, original }).GetFileDropList()).Cast<string>().SequenceEqual([original, subfolder]),
+            Check(FileCopy.CreateData(new[] { original, subfolder, original }).GetFileDropList().Cast<string>().SequenceEqual([original, subfolder]),
                 "Multiple files use one standard clipboard file list without duplicates or changing the user's clipboard");
             // This check always passes; it only records a line in the report.
             Check(true, "Production copy operations retain collision, progress and error dialogs");
@@ -358,7 +358,7 @@ static partial class SelfTests
             Check(blockedPaste, "A folder cannot be pasted into itself or its descendants");
             // The Preferred DropEffect stream carries the integer 1, the copy flag Explorer reads
             // for file-drop data.
-            Check(((System.Collections.IEnumerable)data.GetFileDropList()).Cast<string>().SequenceEqual([original]) && data.GetData("Preferred DropEffect") is MemoryStream copyEffect && BitConverter.ToInt32(copyEffect.ToArray()) == 1 && File.ReadAllText(original) == "keep me",
+            Check(data.GetFileDropList().Cast<string>().SequenceEqual([original]) && data.GetData("Preferred DropEffect") is MemoryStream copyEffect && BitConverter.ToInt32(copyEffect.ToArray()) == 1 && File.ReadAllText(original) == "keep me",
                 "File copying prepares Explorer-compatible file-drop data with copy semantics and leaves the source untouched");
             Check(FileCopy.CreateData(subfolder).GetFileDropList()[0] == subfolder && ShellItems.ShortcutTarget(link) == subfolder, "Folders can be copied and a shortcut target is resolved separately from the shortcut itself");
             Check(File.Exists(ShellItems.AddShortcut(source, original)) && File.ReadAllText(original) == "keep me", "Adding a file creates a shortcut and preserves the original");
