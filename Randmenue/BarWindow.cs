@@ -547,7 +547,7 @@ sealed class BarWindow : Window
         if (inlineBarHeader?.Parent is Grid parent) parent.Children.Remove(inlineBarHeader);
         // The selection of each band is captured by section key before the bands are rebuilt, and
         // restored to the new bands that have the same key.
-        var oldOrders = entries.Children.OfType<FolderBand>()
+        var oldSelections = entries.Children.OfType<FolderBand>()
             .ToDictionary(b => b.SectionKey, b => b.Selection?.Paths
                 ?? Array.Empty<string>());
         entryLabels.Clear();
@@ -574,7 +574,7 @@ sealed class BarWindow : Window
                 }, primary: false);
             }
         foreach (var band in entries.Children.OfType<FolderBand>())
-            if (oldOrders.TryGetValue(band.SectionKey, out var paths))
+            if (oldSelections.TryGetValue(band.SectionKey, out var paths))
                 band.Selection?.Restore(paths);
         // Only in the horizontal layout is the bar header placed inside the first band, because
         // Rebuild leaves inlineBarHeader null when the bar is vertical.
